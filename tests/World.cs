@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using GyattAntiCheat;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// A fresh game and console for each test. The plugin keeps its state in statics and patches once per Awake,
+// so the loader loads it once per run, after its config file is written; each test ends with a logout.
+public abstract class World : IDisposable
+{
+    private readonly StringWriter _out = new StringWriter();
+    protected Game Game;
+
+    static World()
+    {
+        Directory.CreateDirectory(Path.Combine("BepInEx", "config"));
+        File.WriteAllText(Path.Combine("BepInEx", "config", GyattAntiCheatPlugin.ModGUID + ".cfg"), "[Security]\nMaxSpeedThreshold = 25.5\n");
+        Host.Load();
+    }
+
+    protected World() => Console.SetOut(_out);
+
+    protected string Out => _out.ToString();
+
+    protected static ZRoutedRpc Rpc => ZRoutedRpc.instance;
+
+    protected void Server(string mods = "")
+    {
+        Host.AddMods(mods);
+        Game = Host.StartGame(true, Host.ServerID);
+    }
+
+    // A client connected to the server peer, its local player spawned and its handshake sent.
+    protected Player Client(string name)
+    {
+        Game = Host.StartGame(false, Host.ServerID + 1);
+        Host.Connect(Host.ServerID, "Server");
+        return Host.Spawn(name);
+    }
+
+    public void Dispose()
+    {
+        Game?.Logout();
+        foreach (string guid in Chainloader.PluginInfos.Keys.Where(g => g != GyattAntiCheatPlugin.ModGUID).ToList())
+            Chainloader.PluginInfos.Remove(guid);
+        GyattAntiCheatPlugin.EnforceExactServerMods.Value = GyattAntiCheatPlugin.CheckMissingServerMods.Value = true;
+        GyattAntiCheatPlugin.AutoKick.Value = GyattAntiCheatPlugin.RequireModToJoin.Value = true;
+    }
+}
