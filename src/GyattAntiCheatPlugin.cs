@@ -434,6 +434,8 @@ namespace GyattAntiCheat
             {
                 string guid = kvp.Key;
                 string name = kvp.Value;
+                if (guid.Equals(ModGUID, StringComparison.OrdinalIgnoreCase))
+                    continue;
                 string compare = (name + " " + guid).ToLower();
 
                 foreach (string word in badWords)
