@@ -31,6 +31,7 @@ public class ServerTests : World
         Rpc.HandleRoutedRPC(2, "GyattAC_Handshake", "Odin", "x.y|SpeedHack");
         Assert.Equal((2L, "GyattAC_SetAdminStatus", true), Rpc.m_sent.Select(c => (c.Target, c.Method, (bool)c.Args[0])).Single());
         Assert.Contains("[ADMIN JOIN] Admin 'Odin'", Out);
+        Assert.DoesNotContain("[PLAYER JOIN]", Out);
         Assert.Contains(admin, ZNet.instance.GetPeers());
     }
 
