@@ -22,14 +22,23 @@ public static class Host
 
     public static void Load() => Chainloader.LoadPlugin(typeof(GyattAntiCheatPlugin));
 
+    public static Game Game { get; private set; }
+
     // A new ZNet, ZRoutedRpc and Game; the first frame runs Game.Start.
-    public static Game StartGame(bool isServer, long id)
+    public static void StartGame(bool isServer, long id)
     {
         new GameObject("ZNet").AddComponent<ZNet>().m_isServer = isServer;
         new ZRoutedRpc(id);
-        Game game = new GameObject("Game").AddComponent<Game>();
+        Game = new GameObject("Game").AddComponent<Game>();
         Engine.RunFrame(Frame);
-        return game;
+    }
+
+    // A client connected to the server peer, with its local player spawned.
+    public static Player Client(string name)
+    {
+        StartGame(false, ServerID + 1);
+        Connect(ServerID, "Server");
+        return Spawn(name);
     }
 
     public static ZNetPeer Connect(long uid, string name, bool admin = false)
@@ -100,9 +109,7 @@ public static class Program
             return 0;
         }
 
-        Game game = Host.StartGame(false, Host.ServerID + 1);
-        Host.Connect(Host.ServerID, "Server");
-        Player local = Host.Spawn("Viking");
+        Player local = Host.Client("Viking");
         local.m_godMode = others.Contains("god");
         local.m_ghostMode = others.Contains("ghost");
         local.m_debugFly = others.Contains("fly");
@@ -110,7 +117,7 @@ public static class Program
             ZRoutedRpc.instance.HandleRoutedRPC(Host.ServerID, "GyattAC_SetAdminStatus", true);
         float step = others.Contains("speed") ? (GyattAntiCheatPlugin.MaxAllowedSpeed.Value + 10f) * Host.Frame : 0f;
         Host.Run(35f, () => local.transform.position.x += step);
-        game.Logout();
+        Host.Game.Logout();
         return 0;
     }
 }

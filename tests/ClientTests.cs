@@ -12,13 +12,13 @@ public class ClientTests : World
     public void SpawnSendsHandshakeToServerOnceUntilLogout()
     {
         Host.AddMods("a.b|Extra");
-        Player player = Client("Hilda");
+        Player player = Host.Client("Hilda");
         player.SpawnLocal();
         var handshake = (1L, "GyattAC_Handshake", "Hilda", "com.valheim.gyattanticheat|GyattAntiCheat;a.b|Extra");
         Assert.Equal(handshake, Rpc.m_sent.Select(c => (c.Target, c.Method, (string)c.Args[0], (string)c.Args[1])).Single());
         Assert.False(GyattAntiCheatPlugin.IsLocalAdmin);
 
-        Game.Logout();
+        Host.Game.Logout();
         player.SpawnLocal();
         Assert.Equal(2, Rpc.m_sent.Count(c => c.Method == "GyattAC_Handshake"));
     }
@@ -41,7 +41,7 @@ public class ClientTests : World
     [InlineData("god admin", null)]
     public void StateCheckReportsCheatsToServer(string states, string reason)
     {
-        Player player = Client("Sigrid");
+        Player player = Host.Client("Sigrid");
         Host.Run(Host.Frame);
         Rpc.m_sent.Clear();
         player.m_godMode = states.Contains("god");
@@ -66,7 +66,7 @@ public class ClientTests : World
         using Process process = Process.Start(exe, "60");
         try
         {
-            Client("Torvald");
+            Host.Client("Torvald");
             Host.Run(31f);
             Assert.Contains("Restricted Process Detected: gyatt-trainer", Reports);
         }
@@ -81,7 +81,7 @@ public class ClientTests : World
     [InlineData(false)]
     public void NotificationShowsOnlyOnAdminClient(bool admin)
     {
-        Client("Astrid");
+        Host.Client("Astrid");
         Rpc.HandleRoutedRPC(1, "GyattAC_SetAdminStatus", admin);
         Rpc.HandleRoutedRPC(1, "GyattAC_NotifyAdmin", "alert");
         Assert.Equal(admin, Out.Contains("[Screen TopLeft] <color=red>alert</color>"));
@@ -107,7 +107,7 @@ public class ClientTests : World
         Host.Connect(2, "Vali");
         GyattAntiCheatPlugin.AutoKick.Value = false;
         Rpc.HandleRoutedRPC(2, "GyattAC_ReportViolation", "Vali", "God Mode Active");
-        Game.Logout();
+        Host.Game.Logout();
         Assert.Empty(GyattAntiCheatPlugin.VerifiedPlayers);
         Assert.False(GyattAntiCheatPlugin.IsLocalAdmin);
         Rpc.HandleRoutedRPC(2, "GyattAC_ReportViolation", "Vali", "God Mode Active");

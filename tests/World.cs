@@ -12,7 +12,6 @@ using Xunit;
 public abstract class World : IDisposable
 {
     private readonly StringWriter _out = new StringWriter();
-    protected Game Game;
 
     static World()
     {
@@ -30,20 +29,12 @@ public abstract class World : IDisposable
     protected void Server(string mods = "")
     {
         Host.AddMods(mods);
-        Game = Host.StartGame(true, Host.ServerID);
-    }
-
-    // A client connected to the server peer, its local player spawned and its handshake sent.
-    protected Player Client(string name)
-    {
-        Game = Host.StartGame(false, Host.ServerID + 1);
-        Host.Connect(Host.ServerID, "Server");
-        return Host.Spawn(name);
+        Host.StartGame(true, Host.ServerID);
     }
 
     public void Dispose()
     {
-        Game?.Logout();
+        Host.Game.Logout();
         foreach (string guid in Chainloader.PluginInfos.Keys.Where(g => g != GyattAntiCheatPlugin.ModGUID).ToList())
             Chainloader.PluginInfos.Remove(guid);
         GyattAntiCheatPlugin.EnforceExactServerMods.Value = GyattAntiCheatPlugin.CheckMissingServerMods.Value = true;
