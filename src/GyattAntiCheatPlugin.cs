@@ -39,7 +39,7 @@ namespace GyattAntiCheat
         private float _stateCheckTimer = 0f;
         private float _processCheckTimer = 0f;
         private static bool _isScanningProcesses = false;
-        private Vector3 _lastPos = Vector3.zero;
+        private static Vector3 _lastPos = Vector3.zero;
 
         // Server Caching Structures
         public static bool IsLocalAdmin = false;
@@ -103,6 +103,10 @@ namespace GyattAntiCheat
 
             static void Postfix(Player __instance)
             {
+                // A new life or session starts the speed check afresh
+                if (__instance == Player.m_localPlayer)
+                    _lastPos = Vector3.zero;
+
                 if (__instance != Player.m_localPlayer || _hasVerified || ZNet.instance == null)
                     return;
 
@@ -162,7 +166,7 @@ namespace GyattAntiCheat
                         yield break;
 
                     string pName = peer.m_playerName;
-                    if (!string.IsNullOrEmpty(pName) && !VerifiedPlayers.Contains(pName))
+                    if (!string.IsNullOrEmpty(pName) && !VerifiedPlayers.Remove(pName))
                     {
                         Log.LogWarning($"[VIOLATION] Kicking '{pName}' (ID: {peer.m_socket.GetHostName()}) - Missing GyattAntiCheat client mod.");
                         ZNet.instance.Kick(pName);

@@ -59,6 +59,17 @@ public class ClientTests : World
     }
 
     [Fact]
+    public void RespawnFarAwayIsNoSpeedViolation()
+    {
+        Player player = Host.Client("Solveig");
+        player.transform.position.x = 10f;
+        Host.Run(4f);
+        Host.Spawn("Solveig").transform.position.x = 400f;
+        Host.Run(7f);
+        Assert.Empty(Reports);
+    }
+
+    [Fact]
     public void ScanReportsRestrictedProcessToServer()
     {
         string exe = Path.Combine(Path.GetTempPath(), "gyatt-trainer");

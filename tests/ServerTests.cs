@@ -48,6 +48,12 @@ public class ServerTests : World
         Assert.Equal(peers, ZNet.instance.GetPeers());
         Host.Run(1f);
         Assert.Equal(required ? peers.Skip(1) : peers, ZNet.instance.GetPeers());
+
+        // Talker leaves and comes back without the mod
+        ZNet.instance.m_peers.Remove(peers[1]);
+        ZNetPeer again = Host.Connect(5, "Talker");
+        Host.Run(20.5f);
+        Assert.Equal(required, !ZNet.instance.GetPeers().Contains(again));
     }
 
     [Theory]
