@@ -292,7 +292,7 @@ namespace GyattAntiCheat
             {
                 return ZNet.instance.GetServerPeer().m_uid;
             }
-            return 0L; // Routes to host on self-hosted self server
+            return 0L; // Routes to the host on a self-hosted server
         }
 
         private void SendViolationToServer(string reason)
